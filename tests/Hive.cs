@@ -22,6 +22,7 @@ namespace Duo.Tests
 
         public Hive()
         {
+            Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Folder);
         }
 
@@ -32,7 +33,7 @@ namespace Duo.Tests
 
         public static Process Run(string command)
         {
-            ProcessStartInfo start = new ProcessStartInfo("bash", String.Format("-c 'cd {0} && exec {1}'", Root, command));
+            ProcessStartInfo start = new ProcessStartInfo("bash", String.Format("-c 'cd \"{0}\" && exec {1}'", Root, command));
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             return Process.Start(start);

@@ -40,7 +40,7 @@ namespace Duo
                 return false;
             }
             HttpCookie cookie = context.Request.Cookies[COOKIE_NAME];
-            string value = (cookie == null || cookie.Value.Length == 0) ? null : _encoder.Decode(cookie.Value);
+            string value = cookie == null ? null : _encoder.Decode(cookie.Value);
             if (value == null)
             {
                 log.AppendDebugLine("No validly signed cookie");
