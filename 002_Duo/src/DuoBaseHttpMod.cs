@@ -482,8 +482,11 @@ namespace Duo
                     domain = Domain.GetCurrentDomain();
                 }
                 
-                log.AppendDebugLine(String.Format("Translated FriendlyDomain using: {0} to FQDN: {1}", friendlyDomainName, domain.Name));
-                return domain.Name;
+                using (domain)
+                {
+                    log.AppendDebugLine(String.Format("Translated FriendlyDomain using: {0} to FQDN: {1}", friendlyDomainName, domain.Name));
+                    return domain.Name;
+                }
             }
             catch (DirectoryServicesCOMException ex)
             {
@@ -516,7 +519,7 @@ namespace Duo
 
         private static String GetUpnUsername(String origUsername, LogBuilder log)
         {
-            log.AppendDebugLine(string.Format("Duo has been configured for UPN username format. Translating from: " + origUsername));
+            log.AppendDebugLine(string.Format("Duo has been configured for UPN username format. Translating from: {0}", origUsername));
             string exactUsername = "";
             string exactDomain = "";
             ParseExactUsernameDomain(origUsername, "", out exactUsername, out exactDomain);
@@ -539,7 +542,7 @@ namespace Duo
                     {
                         string msg = "Failed to lookup UPN tied using original username: " + origUsername;
                         msg += "\nFalling back to SamAccountName";
-                        log.AppendDebugLine(string.Format(msg));
+                        log.AppendDebugLine(msg);
                         // This writes the whole accumulated request log as an Error entry. The
                         // same text is written again when the request completes.
                         LogEvent(log, EventLogEntryType.Error);
