@@ -152,7 +152,7 @@ namespace Duo
             {
                 // Keeps only digits and dots, so "Exchange 2016 CU5" becomes "20165". The field is
                 // added only when ExchangeVersion is non-empty.
-                string result = Regex.Replace(property_config.ExchangeVersion.ToString(), "[^0-9.]", "");
+                string result = Regex.Replace(property_config.ExchangeVersion, "[^0-9.]", "");
                 userAgentAdditions["Exchange"] = result;
             }
 
@@ -218,7 +218,7 @@ namespace Duo
                         {
                             log.AppendLine(string.Format("Calling DuoAuthenticateRequest for user: {0}\n", username));
                             DuoAuthenticateRequest(context, username, log);
-                            log.AppendLine(string.Format("Returned from DuoAuthenticateRequest"));
+                            log.AppendLine("Returned from DuoAuthenticateRequest");
                         }
                     }
                     else
@@ -490,7 +490,7 @@ namespace Duo
             }
             catch (DirectoryServicesCOMException ex)
             {
-                log.AppendLine(string.Format("Failed to determine FQDN from FriendlyDomain {0}\nError:\n{1}", friendlyDomainName, ex.Message.ToString()));
+                log.AppendLine(string.Format("Failed to determine FQDN from FriendlyDomain {0}\nError:\n{1}", friendlyDomainName, ex.Message));
                 return null;
             }
         }

@@ -185,7 +185,7 @@ namespace Duo
             string userAgentAdditions = DuoApi.FormatUserAgent(string.Format("{0}/{1}", productName, productVersion), GetUserAgentAdditions());
             IWebProxy wp = GetWebProxy();
             
-            log.AppendDebugLine("Product: " + productName + " Version: " + productVersion + " userAgentAdditions: "+userAgentAdditions+" clientId: " + config.ClientId + " RedirectUri: " + redirectUri+" Web Proxy: " + wp?.ToString());
+            log.AppendDebugLine("Product: " + productName + " Version: " + productVersion + " userAgentAdditions: "+userAgentAdditions+" clientId: " + config.ClientId + " RedirectUri: " + redirectUri+" Web Proxy: " + wp);
 
             // The client secret is stored protected in the registry and is unprotected here on
             // every request.
