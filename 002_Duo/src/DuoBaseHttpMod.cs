@@ -152,8 +152,7 @@ namespace Duo
             {
                 // Keeps only digits and dots, so "Exchange 2016 CU5" becomes "20165". The field is
                 // added only when ExchangeVersion is non-empty.
-                string result = Regex.Replace(property_config.ExchangeVersion, "[^0-9.]", "");
-                userAgentAdditions["Exchange"] = result;
+                userAgentAdditions["Exchange"] = Regex.Replace(property_config.ExchangeVersion, "[^0-9.]", "");
             }
 
             return userAgentAdditions;
@@ -368,7 +367,7 @@ namespace Duo
         protected virtual String RemoveStateAndDuoCodeFromURLParameters(String url, LogBuilder log)
         {
             Uri requestURI = new Uri(url);
-            System.Collections.Specialized.NameValueCollection parameters = HttpUtility.ParseQueryString(requestURI.Query);
+            NameValueCollection parameters = HttpUtility.ParseQueryString(requestURI.Query);
             parameters.Remove(STATE_PARAM);
             parameters.Remove(DUO_CODE_PARAM);
 
